@@ -29,7 +29,7 @@ internal static class AncestryEvidence {
     try {
       Dictionary<uint,uint> first; long started; if (!probe.Snapshot(out first, out started) || first == null) return false;
       if (Native.OwnedAncestor(pid,mine,host,first,out owned)) return true;
-      return VerifyCycle(pid,mine,host,expectedBirth,first,started,probe,out observedBirth,bindTarget);
+      return owned = VerifyCycle(pid,mine,host,expectedBirth,first,started,probe,out observedBirth,bindTarget);
     } catch { return false; }
   }
   /// <summary>
