@@ -256,11 +256,11 @@ internal static class StartupFrameReplacement
         // byte-identical content, because both hashes must match.
         if (old.ClockBoxes == null)
         {
-            // A masked frame needs an active, fresh, unexpired proof. Both frames' boxes and
-            // content hashes must equal the proof's, and the fresh bounds must equal the proof
-            // bounds.
             if (fresh.ClockBoxes != null || proof.State != ProofState.NONE || old.Hash != fresh.Hash || old.ContentHash != fresh.ContentHash) return false;
         }
+        // A masked frame needs an active, fresh, unexpired proof. Both frames' boxes and
+        // content hashes must equal the proof's, and the fresh bounds must equal the proof
+        // bounds.
         else if (!old.ProofActive || !fresh.ProofActive || proof.State != ProofState.ACTIVE || !proof.ClinicalFresh(now) || now >= proof.Lease || fresh.Bounds != proof.Bounds || !ClockEvidence.Equal(old.ClockBoxes, fresh.ClockBoxes) || !ClockEvidence.Equal(fresh.ClockBoxes, proof.Boxes) || old.ContentHash != proof.Hash || fresh.ContentHash != proof.Hash) return false;
         frame = fresh; inflight = fresh; return true;
     }
