@@ -460,7 +460,7 @@ internal sealed class CaptureEncodingMemo
             Png = png;
             // ContentHash keeps BitConverter's uppercase, dash-separated form, while Hash is the
             // same digest as 64 lowercase hex characters.
-            using (SHA256 png_sha = SHA256.Create()) ContentHash = BitConverter.ToString(png_sha.ComputeHash(png));
+            using (SHA256 sha = SHA256.Create()) ContentHash = BitConverter.ToString(sha.ComputeHash(png));
             Hash = ContentHash.Replace("-", "").ToLowerInvariant();
         }
     }
